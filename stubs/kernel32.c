@@ -31,9 +31,8 @@ typedef struct{int kind,go;}Resume;
 typedef struct{int kind;uint32_t flags;Process*process;}Job;
 typedef struct{int master,slave;pthread_t output;}Console;
 static int monoIO(const char*name,int count,void**params){void*method=mono_class_get_method_from_name(mono_class_from_name(mono_get_corlib(),"System.IO","MonoIO"),name,count);void*exc=NULL;void*ok=mono_runtime_invoke(method,NULL,params,&exc);return !exc&&*(uint8_t*)mono_object_unbox(ok);}
-static int monoPipe(intptr_t*r,intptr_t*w){int error;void*params[]={r,w,&error};return monoIO("CreatePipe",3,params);}
 static int monoClose(intptr_t h){int error;void*params[]={&h,&error};return monoIO("Close",2,params);}
-int CreatePipe(intptr_t*r,intptr_t*w,void*attributes,uint32_t size){return monoPipe(r,w);}
+int CreatePipe(intptr_t*r,intptr_t*w,void*attributes,uint32_t size){int error;void*params[]={r,w,&error};return monoIO("CreatePipe",3,params);}
 // Until the child has called setsid its group does not exist yet, so it is killed on its own.
 static void killJob(Job*j){if(j->process&&kill(-j->process->pid,SIGKILL)<0)kill(j->process->pid,SIGKILL);}
 int CloseHandle(void*h)
@@ -48,13 +47,13 @@ int CloseHandle(void*h)
 // moved onto its end of a pipe that Mono made, and the other end is closed.
 void*GetStdHandle(int kind)
 {
-  intptr_t r,w;if((kind!=-10&&kind!=-11)||!monoPipe(&r,&w))return (void*)-1;
+  intptr_t r,w;if((kind!=-10&&kind!=-11)||!CreatePipe(&r,&w,NULL,0))return (void*)-1;
   if(kind==-10){dup2(0,(int)r);monoClose(w);return (void*)r;}
   dup2(1,(int)w);monoClose(r);return (void*)w;
 }
 static void*relay(void*fds){int*f=fds;char b[8192];ssize_t n;while((n=read(f[0],b,sizeof b))>0||(n<0&&errno==EINTR))for(ssize_t o=0;o<n;){ssize_t k=write(f[1],b+o,n-o);if(k<0&&errno!=EINTR)goto end;if(k>0)o+=k;}end:close(f[0]);close(f[1]);free(f);return NULL;}
 static int* fds(int a,int b){int*f=malloc(2*sizeof(int));f[0]=a;f[1]=b;return f;}
-// Each relay owns duplicates of its two descriptors, as the program closes its own pipe ends.
+// Each relay owns its two descriptors, duplicates of the pipe ends, as the program closes its own.
 int CreatePseudoConsole(Coord size,void*input,void*output,uint32_t flags,Console**console)
 {
   struct winsize ws={.ws_row=size.y,.ws_col=size.x};Console*c=calloc(1,sizeof *c);pthread_t in;
@@ -112,7 +111,8 @@ void*CreateJobObject(void*attributes,const uint16_t*name){Job*j=calloc(1,sizeof 
 int SetInformationJobObject(Job*j,int type,Limits*info,uint32_t length){if(type!=9||length<sizeof(Limits))return 0;j->flags=info->basic.flags;return 1;}
 int AssignProcessToJobObject(Job*j,Process*p){j->process=p;return 1;}
 // The code becomes the exit code only of a process not yet waited for, as an ended one keeps its own.
-int TerminateProcess(Process*p,uint32_t code){if(!p->done){p->code=code;p->killed=1;}return kill(p->pid,SIGKILL)==0;}
-int TerminateJobObject(Job*j,uint32_t code){if(!j||!j->process)return 0;if(!j->process->done){j->process->code=code;j->process->killed=1;}killJob(j);return 1;}
+static void ending(Process*p,uint32_t code){if(!p->done){p->code=code;p->killed=1;}}
+int TerminateProcess(Process*p,uint32_t code){ending(p,code);return kill(p->pid,SIGKILL)==0;}
+int TerminateJobObject(Job*j,uint32_t code){if(!j||!j->process)return 0;ending(j->process,code);killJob(j);return 1;}
 uint32_t WaitForSingleObject(Process*p,uint32_t timeout){while(!p->done){if(waitpid(p->pid,&p->status,0)==p->pid)p->done=1;else if(errno!=EINTR)return UINT32_MAX;}return 0;}
 int GetExitCodeProcess(Process*p,uint32_t*code){if(!p->done)return 0;*code=p->killed?p->code:WIFEXITED(p->status)?WEXITSTATUS(p->status):128+WTERMSIG(p->status);return 1;}

@@ -7,7 +7,6 @@
  */
 #define _GNU_SOURCE
 #include <errno.h>
-#include <fcntl.h>
 #include <pthread.h>
 #include <pty.h>
 #include <signal.h>
@@ -66,7 +65,7 @@ int ResizePseudoConsole(Console*c,Coord size){struct winsize ws={.ws_row=size.y,
 // With the last slave descriptor closed, the master yields what it still holds and then fails,
 // so the output relay ends and closes the output pipe.
 void ClosePseudoConsole(Console*c){close(c->slave);pthread_join(c->output,NULL);free(c);}
-int InitializeProcThreadAttributeList(void**list,int count,uint32_t flags,size_t*size){if(!list){*size=sizeof(void*)*(count>0?count:1);return 0;}memset(list,0,*size);return 1;}
+int InitializeProcThreadAttributeList(void**list,int count,uint32_t flags,size_t*size){if(!list){*size=sizeof(void*)*count;return 0;}memset(list,0,*size);return 1;}
 int UpdateProcThreadAttribute(void**list,uint32_t flags,uintptr_t attribute,void*value,size_t size,void*previous,size_t*returned){if(attribute!=0x20016)return 0;list[0]=value;return 1;}
 void DeleteProcThreadAttributeList(void**list){}
 static char*utf8(const uint16_t*s)

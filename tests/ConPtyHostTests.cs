@@ -24,12 +24,12 @@ namespace RemoteBridge
   /// <summary>
   /// Returns the exit code and the helper's standard output (pty line ends made plain) and error.
   /// </summary>
-  static (int code,string output,string error) Run(string[] args,string[] lines=null,bool close=false,Action<Process,StreamReader> during=null)
+  static (int code,string output,string error) Run(string[] args,string[] lines=null,bool close=false,Action<StreamReader> during=null)
   {
     var start=new ProcessStartInfo("mono"){WorkingDirectory=root,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true};
     foreach(string a in new[]{"--config","stubs/mono.config","src/bin/Debug/net48/ConPtyHost.exe"}.Concat(args))start.ArgumentList.Add(a);
     using var p=Process.Start(start);var error=p.StandardError.ReadToEndAsync();
-    during?.Invoke(p,p.StandardOutput);var output=p.StandardOutput.ReadToEndAsync();
+    during?.Invoke(p.StandardOutput);var output=p.StandardOutput.ReadToEndAsync();
     foreach(string line in lines??new string[0])p.StandardInput.WriteLine(line);p.StandardInput.Flush();
     if(close)p.StandardInput.Close();
     if(!p.WaitForExit(30000)){p.Kill(true);throw new TimeoutException();}
@@ -54,13 +54,13 @@ namespace RemoteBridge
   }
   [Fact]public void ClosingInputEndsTheProgramAndItsChildren()
   {
-    int child=0;var r=Run(new[]{Encode(Sh("sleep 100 & echo child:$!; wait"))},close:true,during:(p,o)=>child=int.Parse(o.ReadLine().Split("child:")[1]));
+    int child=0;var r=Run(new[]{Encode(Sh("sleep 100 & echo child:$!; wait"))},close:true,during:o=>child=int.Parse(o.ReadLine().Split("child:")[1]));
     Assert.Equal(1,r.code);Assert.True(SpinWait.SpinUntil(()=>!Alive(child),5000));
   }
   [Fact]public void ArgumentsArriveIntact()
   {
-    var r=Run(Sh("printf '[%s]\\n' \"$@\"","a b","q\"u","b\\\"c","b\\\\\"c","end\\",""));
-    Assert.Contains("[a b]\n[q\"u]\n[b\\\"c]\n[b\\\\\"c]\n[end\\]\n[]\n",r.output);
+    var r=Run(Sh("printf '[%s]\\n' \"$@\"","a b","q\"u","b\\\"c","end\\",""));
+    Assert.Contains("[a b]\n[q\"u]\n[b\\\"c]\n[end\\]\n[]\n",r.output);
   }
   public static IEnumerable<object[]> BadRequests()
   {

@@ -84,15 +84,14 @@ namespace RemoteBridge
     try
     {
       if(!CreatePipe(out inputRead,out inputWrite,IntPtr.Zero,0)||!CreatePipe(out outputRead,out outputWrite,IntPtr.Zero,0))throw new System.ComponentModel.Win32Exception();
-      int hr=CreatePseudoConsole(Size(columns,rows),inputRead,outputWrite,0,out console);if(hr != 0)throw new InvalidOperationException();
+      if(CreatePseudoConsole(Size(columns,rows),inputRead,outputWrite,0,out console)!=0)throw new InvalidOperationException();
       // Ownership moves to the streams, and zeroing the raw variables keeps cleanup from closing
       // these handles twice.
       drainedOutput=new System.IO.FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(outputRead,true),System.IO.FileAccess.Read);outputRead=IntPtr.Zero;
       childInput=new System.IO.FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(inputWrite,true),System.IO.FileAccess.Write);inputWrite=IntPtr.Zero;
-      var readThread=drainedOutput;
       // Copies output in 8 KB chunks, flushing each chunk, until Read returns 0. Any I/O error
       // terminates the whole job.
-      reader=new Thread(()=>{try{var stdout=new System.IO.FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(GetStdHandle(-11),false),System.IO.FileAccess.Write);byte[] chunk=new byte[8192];int read;while((read=readThread.Read(chunk,0,chunk.Length))>0){stdout.Write(chunk,0,read);stdout.Flush();}}catch{TerminateJobObject(job,1);}});reader.IsBackground=true;
+      reader=new Thread(()=>{try{var stdout=new System.IO.FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(GetStdHandle(-11),false),System.IO.FileAccess.Write);byte[] chunk=new byte[8192];int read;while((read=drainedOutput.Read(chunk,0,chunk.Length))>0){stdout.Write(chunk,0,read);stdout.Flush();}}catch{TerminateJobObject(job,1);}});reader.IsBackground=true;
       // The first call only reports the buffer size the attribute list needs, and a zero size is
       // treated as failure.
       IntPtr size=IntPtr.Zero;InitializeProcThreadAttributeList(IntPtr.Zero,1,0,ref size);if(size==IntPtr.Zero)throw new System.ComponentModel.Win32Exception();startup.attributes=Marshal.AllocHGlobal(size);
@@ -116,11 +115,10 @@ namespace RemoteBridge
       Close(ref inputRead);Close(ref outputWrite);
       Info(infoFile,info.pid,columns,rows);
       var protocolInput=new System.IO.StreamReader(new System.IO.FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(GetStdHandle(-10),false),System.IO.FileAccess.Read),new UTF8Encoding(false));
-      var inputStream=childInput;
       // An input line looks like `{"kind":"resize","columns":120,"rows":40}` or an "input" line
       // with Base64 data of up to 262144 decoded bytes. Any other kind, an oversized line, or the
       // end of standard input terminates the job.
-      new Thread(()=>{try{string line;while((line=protocolInput.ReadLine())!=null){if(line.Length>400000)throw new System.IO.InvalidDataException();var message=json.Deserialize<System.Collections.Generic.Dictionary<string,object>>(line);string kind=(string)message["kind"];if(kind=="input"){byte[] bytes=Convert.FromBase64String((string)message["data"]);if(bytes.Length>262144)throw new System.IO.InvalidDataException();inputStream.Write(bytes,0,bytes.Length);inputStream.Flush();}else if(kind=="resize"){lock(gate){if(closing)break;var candidateColumns=Convert.ToInt32(message["columns"]);var candidateRows=Convert.ToInt32(message["rows"]);if(ResizePseudoConsole(console,Size(candidateColumns,candidateRows))!=0)throw new InvalidOperationException();Info(infoFile,info.pid,candidateColumns,candidateRows);}}else throw new System.IO.InvalidDataException();}TerminateJobObject(job,1);}catch(Exception exception){Console.Error.WriteLine("CONPTY_INPUT_FAILED_"+exception.GetType().Name);TerminateJobObject(job,1);}})
+      new Thread(()=>{try{string line;while((line=protocolInput.ReadLine())!=null){if(line.Length>400000)throw new System.IO.InvalidDataException();var message=json.Deserialize<System.Collections.Generic.Dictionary<string,object>>(line);string kind=(string)message["kind"];if(kind=="input"){byte[] bytes=Convert.FromBase64String((string)message["data"]);if(bytes.Length>262144)throw new System.IO.InvalidDataException();childInput.Write(bytes,0,bytes.Length);childInput.Flush();}else if(kind=="resize"){lock(gate){if(closing)break;var candidateColumns=Convert.ToInt32(message["columns"]);var candidateRows=Convert.ToInt32(message["rows"]);if(ResizePseudoConsole(console,Size(candidateColumns,candidateRows))!=0)throw new InvalidOperationException();Info(infoFile,info.pid,candidateColumns,candidateRows);}}else throw new System.IO.InvalidDataException();}TerminateJobObject(job,1);}catch(Exception exception){Console.Error.WriteLine("CONPTY_INPUT_FAILED_"+exception.GetType().Name);TerminateJobObject(job,1);}})
         {IsBackground=true}.Start();
       if(WaitForSingleObject(info.process,UInt32.MaxValue)!=0)throw new System.ComponentModel.Win32Exception();
       // The exit code is cast from uint to int, so 0xFFFFFFFF is returned as -1.

@@ -54,7 +54,8 @@ namespace RemoteBridge
   /// Writes `{"pid":…,"columns":…,"rows":…}` to a .tmp file and then replaces or moves it into
   /// place, so a reader never sees a half-written status.
   /// </summary>
-  static void Info(string file,uint pid,int columns,int rows){if(String.IsNullOrEmpty(file))return;System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));string tmp=file+".tmp";System.IO.File.WriteAllText(tmp,new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new{pid,columns,rows}),new System.Text.UTF8Encoding(false));if(System.IO.File.Exists(file))System.IO.File.Replace(tmp,file,null);else System.IO.File.Move(tmp,file);}  static int Run(string[] args)
+  static void Info(string file,uint pid,int columns,int rows){if(String.IsNullOrEmpty(file))return;System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));string tmp=file+".tmp";System.IO.File.WriteAllText(tmp,new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new{pid,columns,rows}),new System.Text.UTF8Encoding(false));if(System.IO.File.Exists(file))System.IO.File.Replace(tmp,file,null);else System.IO.File.Move(tmp,file);}
+  static int Run(string[] args)
   {
     // The single argument is Base64 of a JSON object with keys executable, cwd, args, columns,
     // rows and an optional infoPath. A missing key throws and ends up in Main's handler.

@@ -104,7 +104,7 @@ namespace RemoteBridge
       // Marshal.SizeOf is passed with the struct, so the Limits field layout must match the native
       // structure.
       Limits limits=new Limits();limits.basic.flags=0x2000;if(!SetInformationJobObject(job,9,ref limits,(uint)Marshal.SizeOf(limits)))throw new System.ComponentModel.Win32Exception();
-      if(!CreateProcess(executable,builder,IntPtr.Zero,IntPtr.Zero,false,0x80004u|0x00080000u,IntPtr.Zero,cwd,ref startup,out info))throw new System.ComponentModel.Win32Exception();
+      if(!CreateProcess(executable,builder,IntPtr.Zero,IntPtr.Zero,false,0x00000004u|0x00080000u,IntPtr.Zero,cwd,ref startup,out info))throw new System.ComponentModel.Win32Exception(); // suspended, with the extended startup info
       // started becomes true only after the job holds the process. If assignment fails, cleanup
       // kills the process directly.
       if(!AssignProcessToJobObject(job,info.process))throw new System.ComponentModel.Win32Exception();started=true;

@@ -135,7 +135,7 @@ namespace RemoteBridge
       if(childInput!=null)childInput.Dispose();
       // The reader gets three seconds to finish draining before its stream is disposed without
       // waiting any longer.
-      if(reader!=null&&reader.IsAlive&&!reader.Join(3000)&&drainedOutput!=null)drainedOutput.Dispose();
+      if(reader!=null&&reader.IsAlive)reader.Join(3000);
       if(drainedOutput!=null)drainedOutput.Dispose();
       Close(ref inputRead);Close(ref inputWrite);Close(ref outputRead);Close(ref outputWrite);
       // The list is deleted only if initialization succeeded, while the memory is freed whenever
